@@ -25,7 +25,7 @@ namespace ExpressSCUInstaller
     {
         private static Symantec.Logging.ICategoryLogger Log = LogSingleton.Instance["ExpressSCUInstallHelper"];
         private const string AppServerConfigFilePath = @"Application Server\AppserverService.exe.config";
-        private const string AppServerConfigTempFolder = @"Application Server\AppServerConfigTemp";
+        private const string AppServerConfigTempFolder = @"Application Server/AppServerConfigTemp";
         private string str_ADAMServer = null, str_appServerAccount = null, str_appServerAccountPassword = null;
         public  string GetStandardName
         {
@@ -80,7 +80,7 @@ namespace ExpressSCUInstaller
             TargetTypeAdapter targetTypeAdapter = new TargetTypeAdapter(str_ADAMServer, str_appServerAccount, str_appServerAccountPassword);
             string[] targetTypeFileNames = null;
             Log.Verbose("Before getting targettypes files location");
-            string strTargetTypeFileLoc = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Config\TargetTypes\*.xml";
+            string strTargetTypeFileLoc = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"/Config/TargetTypes/*.xml";
 
             Log.Verbose("Targettype log files location is : " + strTargetTypeFileLoc);
             targetTypeFileNames = Directory.GetFiles(Path.GetDirectoryName(strTargetTypeFileLoc));
@@ -106,7 +106,7 @@ namespace ExpressSCUInstaller
             Log.Verbose("Using Standard Adapter to import Pre-Defined Standard in Container " + strStandardPlatform);
 
             string[] standardFileNames = null;
-            string strTargetStandardFileLoc = @Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Config\Standard\*.xml";
+            string strTargetStandardFileLoc = @Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"/Config/Standard/*.xml";
 
             standardFileNames = Directory.GetFiles(Path.GetDirectoryName(strTargetStandardFileLoc));
 
@@ -242,7 +242,7 @@ namespace ExpressSCUInstaller
             try
             {
                 string strCCSCommonFolderPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                cabPkgStatesManifest = strCCSCommonFolderPath + @"\Symantec\CSM-RA\CABInstall\CABInstallStates.xml";
+                cabPkgStatesManifest = strCCSCommonFolderPath + @"/Symantec/CSM-RA/CABInstall/CABInstallStates.xml";
                 Log.Verbose("ExpressSCUInstaller: Checking if the CabInstallStatesIsPresent");
                 if (File.Exists(cabPkgStatesManifest))
                 {
@@ -660,7 +660,7 @@ namespace ExpressSCUInstaller
         {
             Log.Verbose("\nENTERING GetInformationAboutStandardToBeInstalled");
   
-            string[] standardFileNames = System.IO.Directory.GetFiles(@".\Config\standard");
+            string[] standardFileNames = System.IO.Directory.GetFiles(@"./Config/Standard");
             XmlDocument configinfo = new XmlDocument();
             configinfo.Load(standardFileNames[0]);
   
