@@ -3,9 +3,9 @@ using Symantec.CSM.Business.Shared;
 
 namespace ExpressSCUInstaller
 {
-    public class Program
+    class Program
     {
-        public static int Main()
+        static int Main()
         {
             try
             {
