@@ -198,7 +198,7 @@ namespace ExpressSCUInstaller
                             if (stdFeatureName.Equals(feature.Attribute("Name").Value))
                             {
                                 Log.Verbose("UpdateCABStatusFile : Found the feature tree");
-                                feature.SetAttributeValue("Version", stdFeatureSpyderVersion);
+                                feature.SetAttributeValue("Version", vStandardVersion.ToString().StartsWith("11.1") ? stdFeatureSpyderVersion : stdFeatureEnzoVersion);
                                 cabPackageStates.Save(cabPkgStatesManifest);
                                 bIsFeaturePresent = true;
                                 break;
@@ -312,7 +312,7 @@ namespace ExpressSCUInstaller
             string strCCSInstallDir = null;
             try
             {
-                strCCSInstallDir = Read_Registry_Key(@"SOFTWARE\Symantec\CCS\Reporting and Analytics", "InstallDirectory");
+                strCCSInstallDir = Read_Registry_Key(@"SOFTWARE\Symantec\CCS\Reporting and Analytics", "InstallDirectory") ?? throw new KeyNotFoundException("InstallDirectory");
             }
             catch (Exception)
             {
@@ -321,7 +321,7 @@ namespace ExpressSCUInstaller
                 {
                     Log.Verbose("GetInstallDir : Checking if the 64 bit key is present for CCS");
                     str64BitCCSInstalledDirKey = @"SOFTWARE\Wow6432Node\Symantec\CCS\Reporting and Analytics";
-                    strCCSInstallDir = Read_Registry_Key(str64BitCCSInstalledDirKey, "InstallDirectory");
+                    strCCSInstallDir = Read_Registry_Key(str64BitCCSInstalledDirKey, "InstallDirectory") ?? throw new KeyNotFoundException("InstallDirectory");
                 }
                 catch (Exception ex)
                 {

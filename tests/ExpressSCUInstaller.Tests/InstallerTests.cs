@@ -129,10 +129,22 @@ namespace ExpressSCUInstaller.Tests
         }
 
         [Fact]
-        public void GetInstallDirRequiresTheApplicationServer()
+        public void GetInstallDirReadsEitherRegistryViewAndRequiresTheApplicationServer()
         {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Symantec\CCS\Reporting and Analytics");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Wow6432Node\Symantec\CCS\Reporting and Analytics"))
+            {
+                key.SetValue("InstallDirectory", InstallDir);
+            }
+            new ExpressSCUInstallHelper().GetInstallDir();
+            Assert.Equal(InstallDir, PropertyBag.Instance.Properties["CSI.InstallDir"]);
+
+            PropertyBag.Instance.Properties.Clear();
             Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "{41B57C5B-1F75-4A8E-987C-D414152A0898}");
             Assert.Contains("Application Server installed", Assert.Throws<StandardException>(() => new ExpressSCUInstallHelper().GetInstallDir()).Message);
+
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node");
+            Assert.Contains("Reporting and Analytics is not installed", Assert.Throws<StandardException>(() => new ExpressSCUInstallHelper().GetInstallDir()).Message);
         }
 
         [Fact]
@@ -177,6 +189,19 @@ namespace ExpressSCUInstaller.Tests
             XElement feature = XElement.Load(file).Element("CabPackage").Elements("Feature").Single();
             Assert.Equal("CIS Windows Server 2016", (string)feature.Attribute("Name"));
             Assert.Equal(StandardGuid, (string)feature.Attribute("GUID"));
+
+            string standard = Directory.GetFiles(Path.Combine(Output, "Config", "Standard")).Single(), text = File.ReadAllText(standard);
+            File.WriteAllText(standard, text.Replace("version=\"11.1.3100\"", "version=\"11.0.3100\""));
+            try
+            {
+                helper = new ExpressSCUInstallHelper();
+            }
+            finally
+            {
+                File.WriteAllText(standard, text);
+            }
+            helper.UpdateCABStatusFile(XElement.Load(file), file);
+            Assert.Equal("11.0.3100", (string)XElement.Load(file).Element("CabPackage").Elements("Feature").Single().Attribute("Version"));
         }
 
         [Fact]
