@@ -22,6 +22,7 @@ namespace ExpressSCUInstaller.Tests
         private static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string InstallDir = Path.Combine(Path.GetTempPath(), "ccs-machine");
         private static readonly string Adam = Path.Combine(Path.GetTempPath(), "adam", "localhost_50000");
+        private static readonly string StandardFile = Directory.GetFiles(Path.Combine(Output, "Config", "Standard")).Single();
         private static readonly string Stubs = Path.GetFullPath(Path.Combine(Output, "..", "..", "..", "..", "..", "stubs"));
 
         static InstallerTests()
@@ -75,7 +76,7 @@ namespace ExpressSCUInstaller.Tests
 
         private static void StoreStandard(string version)
         {
-            string standard = File.ReadAllText(Directory.GetFiles(Path.Combine(Output, "Config", "Standard")).Single());
+            string standard = File.ReadAllText(StandardFile);
             Directory.CreateDirectory(Path.Combine(Adam, "Standards", "Windows"));
             File.WriteAllText(Path.Combine(Adam, "Standards", "Windows", StandardGuid + ".xml"), standard.Replace("version=\"11.1.3100\"", "version=\"" + version + "\""));
         }
@@ -190,15 +191,15 @@ namespace ExpressSCUInstaller.Tests
             Assert.Equal("CIS Windows Server 2016", (string)feature.Attribute("Name"));
             Assert.Equal(StandardGuid, (string)feature.Attribute("GUID"));
 
-            string standard = Directory.GetFiles(Path.Combine(Output, "Config", "Standard")).Single(), text = File.ReadAllText(standard);
-            File.WriteAllText(standard, text.Replace("version=\"11.1.3100\"", "version=\"11.0.3100\""));
+            string text = File.ReadAllText(StandardFile);
+            File.WriteAllText(StandardFile, text.Replace("version=\"11.1.3100\"", "version=\"11.0.3100\""));
             try
             {
                 helper = new ExpressSCUInstallHelper();
             }
             finally
             {
-                File.WriteAllText(standard, text);
+                File.WriteAllText(StandardFile, text);
             }
             helper.UpdateCABStatusFile(XElement.Load(file), file);
             Assert.Equal("11.0.3100", (string)XElement.Load(file).Element("CabPackage").Elements("Feature").Single().Attribute("Version"));
