@@ -106,7 +106,7 @@ namespace ExpressSCUInstaller
             Log.Verbose("Using Standard Adapter to import Pre-Defined Standard in Container " + strStandardPlatform);
 
             string[] standardFileNames = null;
-            string strTargetStandardFileLoc = @Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"/Config/Standard/*.xml";
+            string strTargetStandardFileLoc = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"/Config/Standard/*.xml";
 
             standardFileNames = Directory.GetFiles(Path.GetDirectoryName(strTargetStandardFileLoc));
 
@@ -375,42 +375,42 @@ namespace ExpressSCUInstaller
 
             Log.Verbose("Logging Configuration information:");
             XmlNode eNode = configinfo.SelectSingleNode("/configuration/Config/MininumEnzoVersion");
-            string strMinimumEnzoVersion = eNode.Attributes["version"].Value.ToString();
+            string strMinimumEnzoVersion = eNode.Attributes["version"].Value;
             Version.TryParse(strMinimumEnzoVersion, out vMinimumEnzoVersion);
             Log.Verbose("Minimum Enzo Version for Express Scu is : {0}", strMinimumEnzoVersion);
 
             XmlNode sNode = configinfo.SelectSingleNode("/configuration/Config/MininumSpyderVersion");
-            string strMinimumSpyderVersion = sNode.Attributes["version"].Value.ToString();
+            string strMinimumSpyderVersion = sNode.Attributes["version"].Value;
             Version.TryParse(strMinimumSpyderVersion, out vMinimumSpyderVersion);
             Log.Verbose("Minimum Spyder Version for Express SCU is: {0}", strMinimumSpyderVersion);
 
             XmlNode eMaxNode = configinfo.SelectSingleNode("/configuration/Config/MaximumEnzoVersion");
-            string strMaximumEnzoVersion = eMaxNode.Attributes["version"].Value.ToString();
+            string strMaximumEnzoVersion = eMaxNode.Attributes["version"].Value;
             Version.TryParse(strMaximumEnzoVersion, out vMaximumEnzoVersion);
             Log.Verbose("MaximumEnzo Version for Express SCU: {0}", strMaximumEnzoVersion);
 
             XmlNode sMaxNode = configinfo.SelectSingleNode("/configuration/Config/MaximumSpyderVersion");
-            string strMaximumSpyderVersion = sMaxNode.Attributes["version"].Value.ToString();
+            string strMaximumSpyderVersion = sMaxNode.Attributes["version"].Value;
             Version.TryParse(strMaximumSpyderVersion, out vMaximumSpyderVersion);
             Log.Verbose("Maximum Spyder version for Express SCU is {0}: ", strMaximumSpyderVersion);
 
             XmlNode fNode = configinfo.SelectSingleNode("/configuration/Feature");
-            stdFeatureName = fNode.Attributes["name"].Value.ToString();
+            stdFeatureName = fNode.Attributes["name"].Value;
             Log.Verbose("Express SCU Feature Name : {0}",  stdFeatureName);
 
-            string strEnzoVersion = fNode.Attributes["Enzoversion"].Value.ToString();
+            string strEnzoVersion = fNode.Attributes["Enzoversion"].Value;
             Version.TryParse(strEnzoVersion, out stdFeatureEnzoVersion);
             Log.Verbose("Feature Enzo Version for ExpressSCU : {0}", strEnzoVersion);
 
-            string strFeatureSpyderVersion = fNode.Attributes["Spyderversion"].Value.ToString();
+            string strFeatureSpyderVersion = fNode.Attributes["Spyderversion"].Value;
             Version.TryParse(strFeatureSpyderVersion, out stdFeatureSpyderVersion);
             Log.Verbose("Feature Spyder Version for ExpressSCU : {0}", strFeatureSpyderVersion);
 
-            strStandardPlatform = fNode.Attributes["platform"].Value.ToString();
+            strStandardPlatform = fNode.Attributes["platform"].Value;
             Log.Verbose("The standard is to imported in container : {0}", strStandardPlatform);
 
             XmlNode eSCUNode = configinfo.SelectSingleNode("/configuration/ExpressSCU");
-            strExpressSCUName = eSCUNode.Attributes["name"].Value.ToString();
+            strExpressSCUName = eSCUNode.Attributes["name"].Value;
             Log.Verbose("The installing Express SCU name is : {0}", strExpressSCUName);
 
             Log.Verbose("\n Exiting: ReadExpressSCUInstallConfig");
@@ -517,7 +517,7 @@ namespace ExpressSCUInstaller
                 config.Load(appServerConfigFilePath);
                 Log.Verbose("Reading AppServer config file...");
 
-                XmlElement appSettings = (XmlElement)config.SelectSingleNode("/configuration/appSettings");
+                XmlNode appSettings = config.SelectSingleNode("/configuration/appSettings");
                 foreach (XmlNode xnChild in appSettings.ChildNodes)
                 {
                     if (xnChild is XmlElement && String.Compare(xnChild.Attributes["key"].Value, "AppServerAdam", true) == 0)
@@ -665,15 +665,15 @@ namespace ExpressSCUInstaller
             configinfo.Load(standardFileNames[0]);
   
             XmlNode _UID = configinfo.SelectSingleNode("/standard/UID");
-            String strGUID = _UID.InnerText.ToString();
+            String strGUID = _UID.InnerText;
             gStandardGuid = new Guid(strGUID);
 
             XmlNode _node = configinfo.SelectSingleNode("/standard");
-            string strVersion = _node.Attributes["version"].Value.ToString();
+            string strVersion = _node.Attributes["version"].Value;
             vStandardVersion = new Version(strVersion);
 
             _node = configinfo.SelectSingleNode("/standard");
-            string strStdName = _node.Attributes["name"].Value.ToString();
+            string strStdName = _node.Attributes["name"].Value;
             strStandardName = strStdName;
 
             Log.Verbose("The standard that the Express SCU installer is going to install is : {0}", strStdName);
