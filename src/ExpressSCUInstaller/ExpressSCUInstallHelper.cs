@@ -661,23 +661,21 @@ namespace ExpressSCUInstaller
             Log.Verbose("\nENTERING GetInformationAboutStandardToBeInstalled");
   
             string[] standardFileNames = System.IO.Directory.GetFiles(@"./Config/Standard");
-            XmlDocument configinfo = new XmlDocument();
-            configinfo.Load(standardFileNames[0]);
+            XmlDocument standardInfo = new XmlDocument();
+            standardInfo.Load(standardFileNames[0]);
   
-            XmlNode _UID = configinfo.SelectSingleNode("/standard/UID");
-            String strGUID = _UID.InnerText;
+            XmlNode uidNode = standardInfo.SelectSingleNode("/standard/UID");
+            String strGUID = uidNode.InnerText;
             gStandardGuid = new Guid(strGUID);
 
-            XmlNode _node = configinfo.SelectSingleNode("/standard");
-            string strVersion = _node.Attributes["version"].Value;
+            XmlNode standardNode = standardInfo.SelectSingleNode("/standard");
+            string strVersion = standardNode.Attributes["version"].Value;
             vStandardVersion = new Version(strVersion);
 
-            _node = configinfo.SelectSingleNode("/standard");
-            string strStdName = _node.Attributes["name"].Value;
-            strStandardName = strStdName;
+            strStandardName = standardNode.Attributes["name"].Value;
 
-            Log.Verbose("The standard that the Express SCU installer is going to install is : {0}", strStdName);
-            Log.Verbose("The standard version for the '{0}' standard the Express SCU installer is going to install is : {1}", strStdName, strVersion);
+            Log.Verbose("The standard that the Express SCU installer is going to install is : {0}", strStandardName);
+            Log.Verbose("The standard version for the '{0}' standard the Express SCU installer is going to install is : {1}", strStandardName, strVersion);
 
             Log.Verbose("\nExiting GetInformationAboutStandardToBeInstalled");
         }
