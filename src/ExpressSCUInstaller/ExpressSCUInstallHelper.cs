@@ -27,7 +27,7 @@ namespace ExpressSCUInstaller
         private const string AppServerConfigFilePath = @"Application Server\AppserverService.exe.config";
         private const string AppServerConfigTempFolder = @"Application Server/AppServerConfigTemp";
         private string str_ADAMServer = null, str_appServerAccount = null, str_appServerAccountPassword = null;
-        public  string GetStandardName
+        public  string StandardName
         {
             get{
                 return strStandardName;
@@ -282,7 +282,7 @@ namespace ExpressSCUInstaller
             Log.Verbose("Exiting AddRegistryKeyForExpressInstall");
         }
 
-        private string Read_Registry_Key(string strRegKey, string strSubKeyToRead)
+        private string Read_Registry_Key(string strRegKey, string strValueName)
         {
             Log.Verbose("Entering  Read_Registry_Key");
             //Reads the given value of the given key under HKEY_LOCAL_MACHINE.
@@ -290,7 +290,7 @@ namespace ExpressSCUInstaller
             try
             {
                 RegistryKey oKey = Registry.LocalMachine.OpenSubKey(strRegKey);
-                strValue = (string)oKey.GetValue(strSubKeyToRead);
+                strValue = (string)oKey.GetValue(strValueName);
                 Log.Verbose("Exiting Read_Registry_Key");
                 return strValue;
             }
@@ -443,8 +443,8 @@ namespace ExpressSCUInstaller
 
             if (vInstalledCCSVersion != null)
             {
-                string strtemp = vInstalledCCSVersion.ToString();
-                if (strtemp.StartsWith("11.0")) //Enzo Version
+                string strInstalledCCSVersion = vInstalledCCSVersion.ToString();
+                if (strInstalledCCSVersion.StartsWith("11.0")) //Enzo Version
                 {
                     if (vInstalledCCSVersion.CompareTo(vMinimumEnzoVersion) >= 0)
                     {
@@ -466,7 +466,7 @@ namespace ExpressSCUInstaller
 
                     }
                 }
-                else if (strtemp.StartsWith("11.1"))  //Spyder
+                else if (strInstalledCCSVersion.StartsWith("11.1"))  //Spyder
                 {
                     if (vInstalledCCSVersion.CompareTo(vMinimumSpyderVersion) >= 0)
                     {
@@ -588,18 +588,18 @@ namespace ExpressSCUInstaller
 
                     string appServerAccountFile = Path.Combine(appServerConfigTempFolder, WellKnownCredentials.AppServerAccount);
                     Log.Verbose("GetAppServerCredsFromADAMSecureStorageUsingWCF : appServerAccountFile", appServerAccountFile);
-                    byte[] aacBytes = TempSecureStorage.Get(appServerAccountFile);
+                    byte[] appServerAccountBytes = TempSecureStorage.Get(appServerAccountFile);
                     Log.Verbose("GetAppServerCredsFromADAMSecureStorageUsingWCF : Done Getting appServerAccountFile from TempSecureStorage");
-                    appServerEncoding = IsAppServerAccountCanBeFetchedUsingUTF8(aacBytes);
-                    string appServerAccount = appServerEncoding.GetString(aacBytes);
+                    appServerEncoding = IsAppServerAccountCanBeFetchedUsingUTF8(appServerAccountBytes);
+                    string appServerAccount = appServerEncoding.GetString(appServerAccountBytes);
                     File.Delete(appServerAccountFile);
                     PropertyBag.Instance.Properties["CSI.UserAccount.AppServer.UserAccount"] = appServerAccount;
                     Log.Verbose("GetAppServerCredsFromADAMSecureStorageUsingWCF : AppServer account [CSI.UserAccount.AppServer.UserAccount]: {0}", appServerAccount);
 
                     string appServerPasswordFile = Path.Combine(appServerConfigTempFolder, WellKnownCredentials.AppServerPassword);
-                    byte[] aapBytes = TempSecureStorage.Get(appServerPasswordFile);
-                    appServerEncoding = IsAppServerAccountCanBeFetchedUsingUTF8(aapBytes);
-                    string appServerPassword = appServerEncoding.GetString(aapBytes);
+                    byte[] appServerPasswordBytes = TempSecureStorage.Get(appServerPasswordFile);
+                    appServerEncoding = IsAppServerAccountCanBeFetchedUsingUTF8(appServerPasswordBytes);
+                    string appServerPassword = appServerEncoding.GetString(appServerPasswordBytes);
                     File.Delete(appServerPasswordFile);
                     PropertyBag.Instance.Properties["*CSI.UserAccount.AppServer.Password"] = appServerPassword;
 
@@ -711,8 +711,8 @@ namespace ExpressSCUInstaller
             Log.Verbose("Adam server: {0}.", str_ADAMServer);
             if (!Authorization.InstallOnlyAmIAnAdministrator(str_ADAMServer))
             {
-                string strErrMassge = "The current user is not a Control Compliance Suite Administrator. Setup will now exit.";
-                throw new StandardException(strErrMassge);
+                string strErrMessage = "The current user is not a Control Compliance Suite Administrator. Setup will now exit.";
+                throw new StandardException(strErrMessage);
             }
             Log.Verbose("User is CCS Administrator");
             Log.Verbose("Exiting : IsUserCCSAdmin");

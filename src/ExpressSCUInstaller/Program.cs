@@ -26,7 +26,7 @@ namespace ExpressSCUInstaller
                 helper.ImportStandard();
                 helper.AddEntryInCabInstallStates();
                 helper.AddRegistryKeyForExpressInstall();
-                Console.WriteLine("The standard '" + helper.GetStandardName + "' was " + (bIsUpgradeCase ? "upgraded" : "installed") + " successfully.");
+                Console.WriteLine("The standard '" + helper.StandardName + "' was " + (bIsUpgradeCase ? "upgraded" : "installed") + " successfully.");
                 return 0;
             }
             catch (StandardException ex)
