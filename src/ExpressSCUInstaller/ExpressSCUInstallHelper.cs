@@ -333,7 +333,7 @@ namespace ExpressSCUInstaller
             // If CCS is installed, get CCS installation directory
             Log.Verbose("GetInstallDir : The install dir for CCS is : ", strCCSInstallDir);
 
-            //Adding the CCS installation directory path to testums property bag
+            //Adding the CCS installation directory path to the CSI property bag
             PropertyBag.Instance.Properties.Add("CSI.InstallDir", strCCSInstallDir);
 
             // Check whether AppServer is installed
@@ -505,7 +505,7 @@ namespace ExpressSCUInstaller
         }
 
        
-        //gets the properties from the config from testums properties
+        //gets the properties from the config into the CSI properties
         private void GetCSIPropertiesFromAppServerConfig()
         {
             try
