@@ -188,6 +188,7 @@ namespace ExpressSCUInstaller
             string strPlatformContentCabPkg = "PlatformContent";
             try
             {
+                Version stdFeatureVersion = vStandardVersion.ToString().StartsWith("11.1") ? stdFeatureSpyderVersion : stdFeatureEnzoVersion;
                 foreach (XElement cabPackage in cabPackageStates.Elements("CabPackage"))
                 {
                     if (strPlatformContentCabPkg.Equals(cabPackage.Attribute("Name").Value))
@@ -198,7 +199,7 @@ namespace ExpressSCUInstaller
                             if (stdFeatureName.Equals(feature.Attribute("Name").Value))
                             {
                                 Log.Verbose("UpdateCABStatusFile : Found the feature tree");
-                                feature.SetAttributeValue("Version", vStandardVersion.ToString().StartsWith("11.1") ? stdFeatureSpyderVersion : stdFeatureEnzoVersion);
+                                feature.SetAttributeValue("Version", stdFeatureVersion);
                                 cabPackageStates.Save(cabPkgStatesManifest);
                                 bIsFeaturePresent = true;
                                 break;
@@ -209,16 +210,7 @@ namespace ExpressSCUInstaller
                             Log.Verbose("UpdateCABStatusFile : Feature not found, hence adding the feature in the file");
                             XElement xNewFeature = new XElement("Feature");
                             xNewFeature.SetAttributeValue("Name", stdFeatureName);
-
-                            if(vStandardVersion.ToString().StartsWith("11.1"))
-                            {
-                                xNewFeature.SetAttributeValue("Version", stdFeatureSpyderVersion);
-                            }
-                            else
-                            {
-                                xNewFeature.SetAttributeValue("Version", stdFeatureEnzoVersion);
-                            }
-
+                            xNewFeature.SetAttributeValue("Version", stdFeatureVersion);
                             xNewFeature.SetAttributeValue("GUID", gStandardGuid.ToString());
                             cabPackage.Add(xNewFeature);
                             cabPackageStates.Save(cabPkgStatesManifest);
